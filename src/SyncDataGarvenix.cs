@@ -147,6 +147,9 @@ public class SyncDataGarvenix
                     // unmarked.
                     if (httpResp.StatusCode == HttpStatusCode.OK)
                     {
+                        // An unclosed reply holds one of the two connections allowed per host, so
+                        // the later posts of the pass would wait until they time out.
+                        httpResp.Close();
                         dl.strPrefix = "Success";
                         dl.GeneralLog(DateTime.Now.ToString() + " Data send in base64; LabNo:" + dr["LedgerTransactionNo"].ToString());
                         conn.Close();
@@ -211,6 +214,7 @@ public class SyncDataGarvenix
                                 var httpResponseStream1 = httpResp1.GetResponseStream();
                                 var streamReader1 = new StreamReader(httpResponseStream1);
                                 var response = streamReader1.ReadToEnd();
+                        httpResp1.Close();
 
                                 conn.Close();
                                 conn.Dispose();
@@ -313,6 +317,7 @@ public class SyncDataGarvenix
                         var httpResponseStream = httpResp.GetResponseStream();
                         var streamReader = new StreamReader(httpResponseStream);
                         var response = streamReader.ReadToEnd();
+                        httpResp.Close();
 
                         StringBuilder sqlFL_log = new StringBuilder();
                         conn.Close();
@@ -413,6 +418,7 @@ public class SyncDataGarvenix
                         var httpResponseStream = httpResp.GetResponseStream();
                         var streamReader = new StreamReader(httpResponseStream);
                         var response = streamReader.ReadToEnd();
+                        httpResp.Close();
 
                         StringBuilder sqlFL_log = new StringBuilder();
                        

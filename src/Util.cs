@@ -26,16 +26,23 @@ public sealed class Util
     }
 
     /// <summary>
-    /// Returns null when the key is absent from appSettings.
+    /// Returns null when the key is absent from appSettings. Reads the exe's config file each
+    /// time, so a value that setApp saved is seen at once.
     /// </summary>
     public static string getApp(string str)
     {
-        return ConfigurationManager.AppSettings[str];
+        return ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None).AppSettings.Settings[str]?.Value;
     }
 
+    /// <summary>
+    /// Saves the value in the exe's config file.
+    /// </summary>
     public static void setApp(string strKey, string strValue)
     {
-        ConfigurationManager.AppSettings.Set(strKey, strValue);
+        Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+        config.AppSettings.Settings.Remove(strKey);
+        config.AppSettings.Settings.Add(strKey, strValue);
+        config.Save(ConfigurationSaveMode.Modified);
     }
 
     /// <summary>
