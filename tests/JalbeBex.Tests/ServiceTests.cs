@@ -17,10 +17,13 @@ public class ServiceTests
         Util.exeQuery("INSERT INTO patient_labinvestigation_opd(LedgerTransactionNo,Investigation_ID,GarvenixID,SampleReceiveDate) VALUES('LT1',10,'G-1',NOW())");
         Util.exeQuery("INSERT INTO patient_labinvestigation_opd(LedgerTransactionNo,Investigation_ID,GarvenixID,SampleRejectDate,SampleRejectComments) VALUES('LT1',20,'G-2',NOW(),'Haemolysed')");
 
-        // An hour between passes, so that only the first pass runs while the tests do.
-        Lab.WithSetting("SyncInterval", "3600000", OnStart);
-
-        Lab.WaitFor(() => Util.exeScalar("SELECT COUNT(*) FROM garvenix_sample_status_data") == "2");
+        // An hour between passes, so that only the first pass runs while the tests do. The setting
+        // is put back once the pass has stored its rows, since the pass reads the settings file.
+        Lab.WithSetting("SyncInterval", "3600000", () =>
+        {
+            OnStart();
+            Lab.WaitFor(() => Util.exeScalar("SELECT COUNT(*) FROM garvenix_sample_status_data") == "2");
+        });
         Assert.Equal("G-1", Util.exeScalar("SELECT GarvenixID FROM garvenix_sample_status_data WHERE SampleStatus='Y'"));
         Assert.Equal("G-2", Util.exeScalar("SELECT GarvenixID FROM garvenix_sample_status_data WHERE SampleStatus='R'"));
     }
