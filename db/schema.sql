@@ -193,7 +193,8 @@ BEGIN
   INNER JOIN investigation_master im ON im.Investigation_ID = plo.Investigation_ID
   LEFT JOIN doctor_referal dr ON dr.Doctor_ID = lt.Doctor_ID
   WHERE lt.Date <= pDate
-    AND NOT EXISTS (SELECT 1 FROM sync_alnovan_registration s WHERE s.Test_ID = plo.Test_ID);
+    AND NOT EXISTS (SELECT 1 FROM sync_alnovan_registration s WHERE s.Test_ID = plo.Test_ID)
+  ORDER BY plo.Test_ID;
 END //
 
 -- Approved tests registered with the XML partner whose result is not delivered yet.
@@ -208,7 +209,8 @@ BEGIN
   INNER JOIN f_ledgertransaction lt ON lt.LedgerTransactionNo = plo.LedgerTransactionNo
   INNER JOIN investigation_master im ON im.Investigation_ID = plo.Investigation_ID
   WHERE plo.ApprovedDate IS NOT NULL
-    AND NOT EXISTS (SELECT 1 FROM sync_alnovan_result r WHERE r.Test_ID = plo.Test_ID);
+    AND NOT EXISTS (SELECT 1 FROM sync_alnovan_result r WHERE r.Test_ID = plo.Test_ID)
+  ORDER BY plo.Test_ID;
 END //
 
 DELIMITER ;

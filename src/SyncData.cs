@@ -791,6 +791,9 @@ public class SyncData
                 {
                     var response = resp.GetResponseStream();
                     var content = new System.IO.StreamReader(response).ReadToEnd();
+                    // An unclosed reply holds one of the two connections allowed per host, so
+                    // the third post would wait until it times out.
+                    resp.Close();
                     return content;
                 }
             }
