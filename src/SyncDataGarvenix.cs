@@ -214,7 +214,7 @@ public class SyncDataGarvenix
                                 var httpResponseStream1 = httpResp1.GetResponseStream();
                                 var streamReader1 = new StreamReader(httpResponseStream1);
                                 var response = streamReader1.ReadToEnd();
-                        httpResp1.Close();
+                                httpResp1.Close();
 
                                 conn.Close();
                                 conn.Dispose();
