@@ -40,8 +40,8 @@ public class SyncDataGarvenix
     }
 
     /// <summary>
-    /// Each sync catches its own exceptions after opening its connection. A failed Open happens
-    /// before that try, so it ends the whole pass and the later syncs wait for the next tick.
+    /// Each sync catches and logs its own exceptions, a failed Open among them, so the later syncs
+    /// of the pass still run.
     /// </summary>
     private void bwWork_DoWork(object sender, DoWorkEventArgs e)
     {
@@ -81,9 +81,9 @@ public class SyncDataGarvenix
     {
         dl.GeneralLog("Sync Start get_zenmerio_data_result");
         MySqlConnection conn = new MySqlConnection(Util.getConString());
-        conn.Open();
         try
         {
+            conn.Open();
             //check for New Data
             DataTable dtPatient = Util.getDT("CALL `get_zenmerio_data_result`();", conn);
             // An exception anywhere in the loop, including a WebException from GetResponse on a
@@ -227,7 +227,15 @@ public class SyncDataGarvenix
                                 cmdPushed.Parameters.AddWithValue("@LedgerTransactionNo", dr["LedgerTransactionNo"].ToString());
                                 cmdPushed.ExecuteNonQuery();
                             }
+                            else
+                            {
+                                httpResp1.Close();
+                            }
                         }
+                    }
+                    else
+                    {
+                        httpResp.Close();
                     }
                 }
             }
@@ -265,9 +273,9 @@ public class SyncDataGarvenix
     {
         dl.GeneralLog("Sync Start get_garvenix_data_sample_Collection");
         MySqlConnection conn = new MySqlConnection(Util.getConString());
-        conn.Open();
         try
         {
+            conn.Open();
             //check for New Data
             DataTable dtPatient = Util.getDT("CALL `get_garvenix_data_sample_Collection`();", conn);
             if (dtPatient.Rows.Count > 0)
@@ -339,6 +347,10 @@ public class SyncDataGarvenix
                         cmdLog.Parameters.AddWithValue("@Test_ID", dr["Test_ID"].ToString());
                         cmdLog.ExecuteNonQuery();
                     }
+                    else
+                    {
+                        httpResp.Close();
+                    }
                 }
             }
             else
@@ -366,9 +378,9 @@ public class SyncDataGarvenix
     {
         dl.GeneralLog("Sync Start get_zenmerio_sample_reject");
         MySqlConnection conn = new MySqlConnection(Util.getConString());
-        conn.Open();
         try
         {
+            conn.Open();
             //check for New Data
             DataTable dtPatient = Util.getDT("CALL `get_zenmerio_sample_reject`();", conn);
             if (dtPatient.Rows.Count > 0)
@@ -443,6 +455,10 @@ public class SyncDataGarvenix
                         cmdLog.Parameters.AddWithValue("@Test_ID", dr["Test_ID"].ToString());
                         cmdLog.ExecuteNonQuery();
                     }
+                    else
+                    {
+                        httpResp.Close();
+                    }
                 }
             }
             else
@@ -479,7 +495,8 @@ public class SyncDataGarvenix
 
     /// <summary>
     /// Writes every value as a JSON string through ToString: numbers become "5" and DBNull becomes
-    /// "". Column order follows the table, and a table with no rows gives null.
+    /// "". Quotes, backslashes and control characters in a value are escaped. Column order follows
+    /// the table, and a table with no rows gives null.
     /// </summary>
     public string DataTableToJsonObj(DataTable dt)
     {
@@ -498,11 +515,11 @@ public class SyncDataGarvenix
                     // {"A":"1","B":"2"}.
                     if (j < ds.Tables[0].Columns.Count - 1)
                     {
-                        JsonString.Append("\"" + ds.Tables[0].Columns[j].ColumnName.ToString() + "\":" + "\"" + ds.Tables[0].Rows[i][j].ToString() + "\",");
+                        JsonString.Append("\"" + ds.Tables[0].Columns[j].ColumnName.ToString() + "\":" + "\"" + JsonEscape(ds.Tables[0].Rows[i][j].ToString()) + "\",");
                     }
                     else if (j == ds.Tables[0].Columns.Count - 1)
                     {
-                        JsonString.Append("\"" + ds.Tables[0].Columns[j].ColumnName.ToString() + "\":" + "\"" + ds.Tables[0].Rows[i][j].ToString() + "\"");
+                        JsonString.Append("\"" + ds.Tables[0].Columns[j].ColumnName.ToString() + "\":" + "\"" + JsonEscape(ds.Tables[0].Rows[i][j].ToString()) + "\"");
                     }
                 }
                 /*end Of String*/
@@ -522,5 +539,20 @@ public class SyncDataGarvenix
         {
             return null;
         }
+    }
+
+    static string JsonEscape(string value)
+    {
+        StringBuilder sb = new StringBuilder();
+        foreach (char c in value)
+        {
+            if (c == '"' || c == '\\')
+                sb.Append('\\').Append(c);
+            else if (c < ' ')
+                sb.Append("\\u").Append(((int)c).ToString("x4"));
+            else
+                sb.Append(c);
+        }
+        return sb.ToString();
     }
 }

@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using System.Net;
 using System.Text;
+using System.Threading;
 using System.Web.Script.Serialization;
 using Xunit;
 
@@ -51,6 +53,46 @@ public class ResultSyncTests
         // The refusal ends the pass, so the second work order waits for the next one.
         Assert.Equal("LT1 1,LT2 0", Util.exeScalar("SELECT GROUP_CONCAT(LedgerTransactionNo,' ',ispush ORDER BY LedgerTransactionNo) FROM f_ledgertransaction"));
         Assert.Contains("(404)", logged);
+    }
+
+    [Fact]
+    public void Result_replies_other_than_200_leave_ispush_at_0_and_free_their_connection()
+    {
+        TwoApprovedWorkOrders();
+        // A partner that answers 202 Accepted with a body. Only two connections a host are
+        // allowed, so a third post waits for one of the first two replies to be closed.
+        var partner = new HttpListener();
+        partner.Prefixes.Add("http://localhost:8090/");
+        partner.Start();
+        int replies = 0;
+        new Thread(() =>
+        {
+            try
+            {
+                while (true)
+                {
+                    var ctx = partner.GetContext();
+                    byte[] body = Encoding.ASCII.GetBytes("{\"status\":\"queued\"}");
+                    ctx.Response.StatusCode = 202;
+                    ctx.Response.OutputStream.Write(body, 0, body.Length);
+                    ctx.Response.Close();
+                    Interlocked.Increment(ref replies);
+                }
+            }
+            catch (Exception) { }
+        }) { IsBackground = true }.Start();
+
+        string logged;
+        try
+        {
+            var sync = new SyncDataGarvenix();
+            logged = Lab.Logged("Error", () => Lab.WithSetting("SyncAPIResult", "http://localhost:8090/", () => { sync.syncResult(); sync.syncResult(); }));
+        }
+        finally { partner.Close(); }
+
+        Assert.Equal("", logged);
+        Assert.Equal(4, replies);
+        Assert.Equal("LT1 0,LT2 0", Util.exeScalar("SELECT GROUP_CONCAT(LedgerTransactionNo,' ',ispush ORDER BY LedgerTransactionNo) FROM f_ledgertransaction"));
     }
 
     [Fact]
