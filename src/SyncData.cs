@@ -38,8 +38,7 @@ public class SyncData
         }
         private void bwWork_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
         {
-            // Registrations are sent before results within a pass. If syncData throws out of this
-            // method, syncResult is not reached for that pass.
+            // Registrations are sent before results within a pass.
             syncData();
             syncResult();
         }
@@ -61,11 +60,10 @@ public class SyncData
         {
             dl.GeneralLog("Sync Start");
             MySqlConnection conn = new MySqlConnection(Util.getConString());
-            // Open is outside the try. A failed open escapes this method without being logged
-            // here, and the connection is not disposed.
-            conn.Open();
             try
             {
+            // A failed open ends in the catch below and is logged.
+            conn.Open();
             // Each row is sent and recorded separately. A failure in one row is logged inside
             // ConvertDataTableToXML and does not stop the rows after it.
             DataTable dt = Util.getDT("CALL get_alnovan_data_registration(NOW());",conn);
@@ -93,10 +91,9 @@ public class SyncData
         {
             dl.GeneralLog("Sync Result Start");
             MySqlConnection conn = new MySqlConnection(Util.getConString());
-            // Same pattern as syncData: a failed open escapes without being logged here.
-            conn.Open();
             try
             {
+            conn.Open();
             // Each row must carry alnovanID, which becomes the TransactionID header and the
             // alnovanID recorded on success.
             DataTable dt = Util.getDT("CALL `get_alnovan_data_result`();", conn);
@@ -189,10 +186,9 @@ public class SyncData
 
                 XmlElement phones1 = xmlDoc.CreateElement("phones");
                 XmlElement mobile1 = xmlDoc.CreateElement("mobile1");
-                // Substring(0,10) throws when the mobile has fewer than 10 characters. That row
-                // then ends in the catch below and is logged, not sent. Longer values are cut
-                // down: "98765432101" becomes "9876543210".
-                XmlText mobile2 = xmlDoc.CreateTextNode(row["mobile"].ToString().Substring(0,10));
+                // Like the doctor mobile below, a short or empty mobile is sent as ten zeros. Longer
+                // values are cut down: "98765432101" becomes "9876543210".
+                XmlText mobile2 = xmlDoc.CreateTextNode(row["mobile"].ToString().Length < 10 ? "0000000000" : row["mobile"].ToString().Substring(0,10));
                 mobile1.AppendChild(mobile2);
                 phones1.AppendChild(mobile1);
 
@@ -201,13 +197,11 @@ public class SyncData
                 email1.AppendChild(email2);
 
                 XmlElement address1 = xmlDoc.CreateElement("address");
-                // The "![CDATA[" wrapper is plain text inside a text node. The serializer escapes
-                // characters such as & and < in it like any other text.
-                XmlText address2 = xmlDoc.CreateTextNode("![CDATA[" + row["address"].ToString() + "]]");
+                XmlCDataSection address2 = xmlDoc.CreateCDataSection(row["address"].ToString());
                 address1.AppendChild(address2);
                 
                 XmlElement locationName1 = xmlDoc.CreateElement("locationName");
-                XmlText locationName2 = xmlDoc.CreateTextNode("![CDATA[" + row["locationName"].ToString() + "]]");
+                XmlCDataSection locationName2 = xmlDoc.CreateCDataSection(row["locationName"].ToString());
                 locationName1.AppendChild(locationName2);
 
                 XmlElement pinCode1 = xmlDoc.CreateElement("pinCode");
@@ -288,8 +282,8 @@ public class SyncData
                 XmlElement phones = xmlDoc.CreateElement("phones");
                 XmlElement mobile = xmlDoc.CreateElement("mobile1");
                 XmlText mobile_;
-                // Unlike the patient mobile, a short or empty doctor mobile is replaced by ten
-                // zeros instead of failing. A longer one is cut to its first ten characters.
+                // A short or empty doctor mobile is replaced by ten zeros. A longer one is cut to
+                // its first ten characters.
                 if (row["drmobile"].ToString().Length<10)
                 {
                     mobile_ = xmlDoc.CreateTextNode("0000000000");
@@ -321,7 +315,7 @@ public class SyncData
                 labId.AppendChild(labId_);
 
                 XmlElement labName = xmlDoc.CreateElement("name");
-                XmlText labName_ = xmlDoc.CreateTextNode("![CDATA[" + Util.getApp("LabName") + "]]");
+                XmlCDataSection labName_ = xmlDoc.CreateCDataSection(Util.getApp("LabName"));
                 labName.AppendChild(labName_);
 
                 XmlElement workOrderId = xmlDoc.CreateElement("workOrderId");
@@ -423,8 +417,8 @@ public class SyncData
                 theDataSet.ReadXml(theReader);
                 for (int i = 0; i < theDataSet.Tables[0].Rows.Count; i++)
                 {
-                    // Status and TransactionID are read from the first row of the first table.
-                    if (Util.GetString(theDataSet.Tables[0].Rows[0]["status"]) == "SUCCESS")
+                    // Each row of the first table has its own status and TransactionID.
+                    if (Util.GetString(theDataSet.Tables[0].Rows[i]["status"]) == "SUCCESS")
                     {
                         // The partner's TransactionID is stored as alnovanID next to the lab's
                         // own Test_ID and LedgerTransactionNo.
@@ -433,7 +427,7 @@ public class SyncData
                         exeParamQuery(Str, conn,
                             new MySqlParameter("@TestID", row["Test_ID"].ToString()),
                             new MySqlParameter("@LedgerTransactionNo", row["LedgerTransactionNo"].ToString()),
-                            new MySqlParameter("@alnovanID", theDataSet.Tables[0].Rows[0]["TransactionID"].ToString()));
+                            new MySqlParameter("@alnovanID", theDataSet.Tables[0].Rows[i]["TransactionID"].ToString()));
                     }
                     else
                     {
@@ -567,7 +561,7 @@ public class SyncData
                             resultValue.AppendChild(resultValue_);
 
                             XmlElement unit = xmlDoc.CreateElement("unit");
-                            XmlText unit_ = xmlDoc.CreateTextNode("![CDATA[" + dtObservation.Rows[o]["ReadingFormat"].ToString() + "]]");
+                            XmlCDataSection unit_ = xmlDoc.CreateCDataSection(dtObservation.Rows[o]["ReadingFormat"].ToString());
                             unit.AppendChild(unit_);
 
                             XmlElement createdDateTimeR = xmlDoc.CreateElement("createdDateTime");
@@ -610,7 +604,7 @@ public class SyncData
                             resultValue.AppendChild(resultValue_);
 
                             XmlElement unit = xmlDoc.CreateElement("unit");
-                            XmlText unit_ = xmlDoc.CreateTextNode("![CDATA[" + dtObservation.Rows[o]["ReadingFormat"].ToString() + "]]");
+                            XmlCDataSection unit_ = xmlDoc.CreateCDataSection(dtObservation.Rows[o]["ReadingFormat"].ToString());
                             unit.AppendChild(unit_);
 
                             XmlElement createdDateTimeR = xmlDoc.CreateElement("createdDateTime");
@@ -629,7 +623,7 @@ public class SyncData
                             referenceValue.AppendChild(MaxValue);
 
                             XmlElement textReport = xmlDoc.CreateElement("textReport");
-                            XmlText textReport_ = xmlDoc.CreateTextNode("![CDATA[" + dtObservation.Rows[o]["Value"].ToString() + "]]");
+                            XmlCDataSection textReport_ = xmlDoc.CreateCDataSection(dtObservation.Rows[o]["Value"].ToString());
                             textReport.AppendChild(textReport_);
 
                             observation.AppendChild(observationName);
@@ -708,7 +702,7 @@ public class SyncData
                         referenceValue.AppendChild(MaxValue);
 
                         XmlElement textReport = xmlDoc.CreateElement("textReport");
-                        XmlText textReport_ = xmlDoc.CreateTextNode("![CDATA[" + dtObservation.Rows[o]["LabInves_Description"].ToString() + "]]");
+                        XmlCDataSection textReport_ = xmlDoc.CreateCDataSection(dtObservation.Rows[o]["LabInves_Description"].ToString());
                         textReport.AppendChild(textReport_);
 
                         observation.AppendChild(observationName);
@@ -734,7 +728,7 @@ public class SyncData
                 theDataSet.ReadXml(theReader);
                 for (int i = 0; i < theDataSet.Tables[0].Rows.Count; i++)
                 {
-                    if (Util.GetString(theDataSet.Tables[0].Rows[0]["status"]) == "SUCCESS")
+                    if (Util.GetString(theDataSet.Tables[0].Rows[i]["status"]) == "SUCCESS")
                     {
                         // The recorded alnovanID is the one from the source row, not from the
                         // response, unlike the registration insert.
@@ -773,9 +767,9 @@ public class SyncData
                 else if (Type == "Result")
                     URL = Util.getApp("SyncAPIResult");
                 HttpWebRequest req = (HttpWebRequest)WebRequest.Create(URL);
-                // Encoding.ASCII turns every non-ASCII character into '?'. ContentLength is set
-                // from the encoded byte count, so it always matches what is written.
-                byte[] bytes = System.Text.Encoding.ASCII.GetBytes(requestXml.InnerXml);
+                // ContentLength is set from the encoded byte count, so it always matches what is
+                // written.
+                byte[] bytes = System.Text.Encoding.UTF8.GetBytes(requestXml.InnerXml);
                 req.ContentType = "application/xml; endoding=utf-8";
                 req.ContentLength = bytes.Length;
                 req.Accept = "application/xml;  encoding=utf-8";
@@ -796,6 +790,7 @@ public class SyncData
                     resp.Close();
                     return content;
                 }
+                resp.Close();
             }
             catch (Exception ex)
             {

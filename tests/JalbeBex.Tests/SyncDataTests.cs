@@ -30,6 +30,7 @@ public class SyncDataTests
     public void Registration_stores_the_partners_TransactionIDs_and_sends_each_test_once()
     {
         WorkOrder();
+        Util.exeQuery("UPDATE patient_master SET PName='Åsha Rão',Address='12 MG Road'");
         var sync = new SyncData();
 
         sync.load();
@@ -45,22 +46,24 @@ public class SyncDataTests
         Assert.Equal(new[] { "101", "102" }, Texts(posted[0], "//MainTest/subTest/stestCode"));
         Assert.Equal(new[] { "" }, Texts(posted[1], "//MainTest/subTest/stestCode"));
         Assert.Equal(new[] { "LAB01", "LT1", "2026-12-01 09:00:00" }, Texts(posted[0], "//labDetails/*[self::labId or self::workOrderId or self::workOrderDateTime]"));
+        // Sent as UTF-8, and the address and lab name in CDATA sections.
+        Assert.Equal(new[] { "Åsha Rão", "12 MG Road", "Callaro Lab" }, Texts(posted[0], "/*/patient/name | //address | //labDetails/name"));
     }
 
     [Fact]
-    public void Registration_logs_a_short_patient_mobile_and_sends_the_next_row()
+    public void Registration_sends_a_short_patient_mobile_as_zeros_and_logs_a_refused_row()
     {
         Lab.Reset();
-        Util.exeQuery("INSERT INTO patient_master(Patient_ID,PName,Gender,Age,Mobile) VALUES('P2','Ravi Kumar','Male',51,'98765')");
-        Util.exeQuery("INSERT INTO f_ledgertransaction(LedgerTransactionNo,Patient_ID,Date) VALUES('LT2','P2',NOW()),('LT1','P1',NOW())");
-        Util.exeQuery("INSERT INTO patient_labinvestigation_opd(LedgerTransactionNo,Investigation_ID) VALUES('LT2',20),('LT1',20)");
+        Util.exeQuery("INSERT INTO patient_master(Patient_ID,PName,Gender,Age,Mobile) VALUES('P2','Ravi Kumar','Male',51,'98765'),('P3','','Male',40,'9876501234')");
+        Util.exeQuery("INSERT INTO f_ledgertransaction(LedgerTransactionNo,Patient_ID,Date) VALUES('LT2','P2',NOW()),('LT3','P3',NOW()),('LT1','P1',NOW())");
+        Util.exeQuery("INSERT INTO patient_labinvestigation_opd(LedgerTransactionNo,Investigation_ID) VALUES('LT2',20),('LT3',20),('LT1',20)");
 
         string logged = Lab.Logged("General", new SyncData().syncData);
 
-        Assert.Equal("2", Util.exeScalar("SELECT GROUP_CONCAT(Test_ID) FROM sync_alnovan_registration"));
-        Assert.Equal(new[] { "P1" }, Posted("/alnovan/registration").Select(d => Texts(d, "//uhid")[0]));
-        Assert.Contains("Error at:", logged);
-        Assert.Contains(" XML : <?xml version=\"1.0\" encoding=\"utf-8\"?><labRegistrationDetails><OrderType>New</OrderType>", logged);
+        Assert.Equal("1,3", Util.exeScalar("SELECT GROUP_CONCAT(Test_ID ORDER BY Test_ID) FROM sync_alnovan_registration"));
+        Assert.Equal(new[] { "0000000000", "9876543210" }, Posted("/alnovan/registration").Select(d => Texts(d, "/*/patient/phones/mobile1")[0]));
+        Assert.Contains("<status>FAILURE</status><TransactionID></TransactionID><message>missing /labRegistrationDetails/patient/name", logged);
+        Assert.Contains(" XML : <?xml version=\"1.0\" encoding=\"utf-8\"?><labRegistrationDetails><OrderType>New</OrderType><patient><uhid>P3</uhid>", logged);
     }
 
     [Fact]
@@ -78,8 +81,8 @@ public class SyncDataTests
         Assert.Equal("1,2", Util.exeScalar("SELECT GROUP_CONCAT(r.Test_ID ORDER BY r.Test_ID) FROM sync_alnovan_result r INNER JOIN sync_alnovan_registration s ON s.alnovanID=r.alnovanID"));
         var posted = Posted("/alnovan/result");
         Assert.Equal(2, posted.Length);
-        Assert.Equal(new[] { "Haemoglobin Numeric 13.5 -99999 16 ", "Remarks Text 0 0 0 ![CDATA[Normal]]" }, Observations(posted[0]));
-        Assert.Equal(new[] { "Biopsy Text 0 0 0 ![CDATA[No malignancy seen]]" }, Observations(posted[1]));
+        Assert.Equal(new[] { "Haemoglobin Numeric 13.5 -99999 16 ", "Remarks Text 0 0 0 Normal" }, Observations(posted[0]));
+        Assert.Equal(new[] { "Biopsy Text 0 0 0 No malignancy seen" }, Observations(posted[1]));
     }
 
     static string[] Observations(XmlDocument doc)
