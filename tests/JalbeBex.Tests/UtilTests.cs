@@ -1,8 +1,20 @@
 using System;
+using System.IO;
 using Xunit;
 
 public class UtilTests
 {
+    [Fact]
+    public void setApp_saves_a_setting_that_getApp_reads_back()
+    {
+        Lab.WithSetting("LabName", "Callaro Lab North", () =>
+        {
+            Assert.Equal("Callaro Lab North", Util.getApp("LabName"));
+            Assert.Contains("value=\"Callaro Lab North\"", File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile));
+        });
+        Assert.Equal("Callaro Lab", Util.getApp("LabName"));
+    }
+
     [Fact]
     public void MySql_helpers_query_on_their_own_or_the_callers_connection()
     {
