@@ -50,14 +50,12 @@ public sealed class Util
     /// </summary>
     public static string getHash()
     {
-        string x = GetString(Guid.NewGuid()).Replace("-", "");
-        return x;
+        return GetString(Guid.NewGuid()).Replace("-", "");
     }
 
     public static MySqlConnection GetMySqlCon()
     {
-        MySqlConnection conn = new MySqlConnection(Util.getConString());
-        return conn;
+        return new MySqlConnection(Util.getConString());
     }
 
     /// <summary>
@@ -178,7 +176,6 @@ public sealed class Util
         MyCommand.CommandType = CommandType.Text;
         MyCommand.Connection = conn;
         conn.Open();
-        string strScalar = "";
         return GetString(MyCommand.ExecuteScalar());
     }
 
@@ -285,7 +282,7 @@ public sealed class Util
         foreach (char c in asciiString)
         {
             int tmp = c;
-            hex += String.Format("{0:x2}", (uint)Convert.ToUInt32(tmp.ToString()));
+            hex += String.Format("{0:x2}", Convert.ToUInt32(tmp.ToString()));
         }
         return hex.ToUpper();
     }
@@ -298,7 +295,7 @@ public sealed class Util
         s = s.Replace(" ", "");
         byte[] buffer = new byte[s.Length / 2];
         for (int i = 0; i < s.Length; i += 2)
-            buffer[i / 2] = (byte)Convert.ToByte(s.Substring(i, 2), 16);
+            buffer[i / 2] = Convert.ToByte(s.Substring(i, 2), 16);
         return buffer;
     }
 
