@@ -83,7 +83,7 @@ public class SyncData
             catch (Exception ex)
             {
                 conn.Close(); conn.Dispose();
-                dl.GeneralLog("Error at:" +  DateTime.Now.ToString() + " Error " + ex.Message.ToString());
+                dl.GeneralLog("Error at:" +  DateTime.Now.ToString() + " Error " + ex.Message);
             }
         }
 
@@ -111,7 +111,7 @@ public class SyncData
             catch (Exception ex)
             {
                 conn.Close(); conn.Dispose();
-                dl.GeneralLog("Error at:" + DateTime.Now.ToString() + " Error " + ex.Message.ToString());
+                dl.GeneralLog("Error at:" + DateTime.Now.ToString() + " Error " + ex.Message);
             }
         }
 
@@ -154,8 +154,7 @@ public class SyncData
             XmlDocument xmlDoc = new XmlDocument();
             try
             {
-                XmlDeclaration xmldecl;
-                xmldecl = xmlDoc.CreateXmlDeclaration("1.0", "utf-8", null);
+                XmlDeclaration xmldecl = xmlDoc.CreateXmlDeclaration("1.0", "utf-8", null);
                 XmlElement root = xmlDoc.CreateElement("labRegistrationDetails");
                 // DocumentElement is still null here, so the declaration is simply appended. It
                 // has to go in before root so that it is the first node of the document.
@@ -439,7 +438,7 @@ public class SyncData
             }
             catch (Exception ex)
             {
-                new MyDataLog().GeneralLog("Error at:" + DateTime.Now.ToString() + " Error " + ex.Message.ToString() + " XML : " + xmlDoc.InnerXml);
+                new MyDataLog().GeneralLog("Error at:" + DateTime.Now.ToString() + " Error " + ex.Message + " XML : " + xmlDoc.InnerXml);
             }
         }
 
@@ -453,8 +452,7 @@ public class SyncData
             XmlDocument xmlDoc = new XmlDocument();
             try
             {
-                XmlDeclaration xmldecl;
-                xmldecl = xmlDoc.CreateXmlDeclaration("1.0", "utf-8", null);
+                XmlDeclaration xmldecl = xmlDoc.CreateXmlDeclaration("1.0", "utf-8", null);
                 XmlElement root = xmlDoc.CreateElement("InvestigationResult");
                 xmlDoc.InsertBefore(xmldecl, xmlDoc.DocumentElement);
                 xmlDoc.AppendChild(root);
@@ -747,7 +745,7 @@ public class SyncData
             }
             catch (Exception ex)
             {
-                new MyDataLog().GeneralLog("Error at:" + DateTime.Now.ToString() + " Error " + ex.Message.ToString() + " XML : " + xmlDoc.InnerXml);
+                new MyDataLog().GeneralLog("Error at:" + DateTime.Now.ToString() + " Error " + ex.Message + " XML : " + xmlDoc.InnerXml);
             }
         }
       

@@ -261,7 +261,7 @@ public class SyncDataGarvenix
                 conn.Dispose();
             }
             dl.strPrefix = "Error";
-            dl.GeneralLog("Error at:" + DateTime.Now.ToString() + " Error " + Ex.Message.ToString());
+            dl.GeneralLog("Error at:" + DateTime.Now.ToString() + " Error " + Ex.Message);
         }
     }
 
@@ -368,7 +368,7 @@ public class SyncDataGarvenix
             conn.Close();
             conn.Dispose();
             dl.strPrefix = "Error";
-            dl.GeneralLog("Error at:" + DateTime.Now.ToString() + " Error " + Ex.Message.ToString());
+            dl.GeneralLog("Error at:" + DateTime.Now.ToString() + " Error " + Ex.Message);
         }
     }
     /// <summary>
@@ -476,7 +476,7 @@ public class SyncDataGarvenix
             conn.Close();
             conn.Dispose();
             dl.strPrefix = "Error";
-            dl.GeneralLog("Error at:" + DateTime.Now.ToString() + " Error " + Ex.Message.ToString());
+            dl.GeneralLog("Error at:" + DateTime.Now.ToString() + " Error " + Ex.Message);
         }
     }
 
@@ -484,12 +484,10 @@ public class SyncDataGarvenix
     /// Sends a POST with an empty body and passes the reply on unchanged as PDFData, so the URL
     /// must return Base64 text. ASCII decoding turns any byte above 127 into '?'.
     /// </summary>
-    public string getBase64Report(string Path)
+    public string getBase64Report(string url)
     {
         WebClient wc = new WebClient();
-        string s = "";
-        byte[] bytes = Encoding.ASCII.GetBytes(s);
-        byte[] r = wc.UploadData(Path, bytes);
+        byte[] r = wc.UploadData(url, new byte[0]);
         return Encoding.ASCII.GetString(r);
     }
 
@@ -515,11 +513,11 @@ public class SyncDataGarvenix
                     // {"A":"1","B":"2"}.
                     if (j < ds.Tables[0].Columns.Count - 1)
                     {
-                        JsonString.Append("\"" + ds.Tables[0].Columns[j].ColumnName.ToString() + "\":" + "\"" + JsonEscape(ds.Tables[0].Rows[i][j].ToString()) + "\",");
+                        JsonString.Append("\"" + ds.Tables[0].Columns[j].ColumnName + "\":" + "\"" + JsonEscape(ds.Tables[0].Rows[i][j].ToString()) + "\",");
                     }
                     else if (j == ds.Tables[0].Columns.Count - 1)
                     {
-                        JsonString.Append("\"" + ds.Tables[0].Columns[j].ColumnName.ToString() + "\":" + "\"" + JsonEscape(ds.Tables[0].Rows[i][j].ToString()) + "\"");
+                        JsonString.Append("\"" + ds.Tables[0].Columns[j].ColumnName + "\":" + "\"" + JsonEscape(ds.Tables[0].Rows[i][j].ToString()) + "\"");
                     }
                 }
                 /*end Of String*/
